@@ -28,8 +28,9 @@ namespace KGnPametBD
         #region IAppServer Members
 
         /// <summary>
-        /// On a communication failure or timeout it reconnects and logs in again, then retries
-        /// once. A second failure on the retry escapes the catch blocks unwrapped.
+        /// On a communication failure it reconnects and logs in again, then retries once. A second
+        /// failure on the retry escapes the catch blocks unwrapped. On a timeout it reconnects and
+        /// logs in again, but does not retry.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta,
                   int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -71,20 +72,12 @@ namespace KGnPametBD
                     return oGeneric;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // The server may have applied the delta already, so it is not sent again: the
+                // channel is rebuilt for the next call and the timeout reaches the caller.
                 InicializaServer();
-                object oGeneric;
-                oGeneric = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (oGeneric == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return oGeneric;
-                }
-
+                throw new COMException(ex.GetType().FullName + ex.Message);
             }
             catch (Exception ex)
             {
@@ -347,12 +340,14 @@ namespace KGnPametBD
 
 
         /// <summary>
-        /// Replaces any earlier channel without closing it.
+        /// Replaces any earlier channel, aborting it so its connection is released.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             // Discovery
             com = new KactusDiscovery.ServiceWrapper<IKGnPametWCF>(valueA, valueB).Channel;
         }

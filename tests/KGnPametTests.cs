@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using AppServer;
 using KGnPametBD;
 using Xunit;
@@ -74,6 +76,14 @@ namespace KGnPametBD.Tests
             Assert.Equal(0, errors);
             pamet.AS_Execute("dsp", "DELETE", ref param, ref owner);
             Assert.Equal(new object[] { "dsp", "DELETE", new object[] { 1, 2 }, "o" }, Received("AS_Execute"));
+
+            // A delta served but answered too late is not sent again.
+            var channel = typeof(KGnPamet).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pamet);
+            ((IContextChannel)channel).OperationTimeout = TimeSpan.FromMilliseconds(200);
+            server.ReplyDelay = TimeSpan.FromSeconds(1);
+            var e = Assert.Throws<COMException>(() => pamet.AS_ApplyUpdates("dsp", "late", -1, out _, ref owner));
+            Assert.StartsWith("System.TimeoutException", e.Message);
+            Assert.Single(server.Calls, c => c.Operation == "AS_ApplyUpdates" && c.Arguments[1] is "late");
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using KGnPametBD.ServiceReference;
@@ -27,6 +28,9 @@ namespace AppServer
 
         /// <summary>Every call served, in order: the operation and the arguments it received.</summary>
         public List<(string Operation, object[] Arguments)> Calls { get; } = new List<(string, object[])>();
+
+        /// <summary>How long each answer waits after its call is served, as on a slow network.</summary>
+        public TimeSpan ReplyDelay { get; set; }
 
         public void Start(int port)
         {
@@ -81,6 +85,7 @@ namespace AppServer
                 {
                     var request = encoder.ReadMessage(new ArraySegment<byte>(Read(stream, ReadSize(stream))), buffers);
                     var reply = encoder.WriteMessage(Dispatch(service, request), int.MaxValue, buffers);
+                    Thread.Sleep(ReplyDelay);
                     stream.WriteByte(0x06);
                     for (uint size = (uint)reply.Count; ; size >>= 7)
                     {
