@@ -79,8 +79,8 @@ namespace KGnPametBD.Tests
 
             // A delta served but answered too late is not sent again.
             var channel = typeof(KGnPamet).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pamet);
-            ((IContextChannel)channel).OperationTimeout = TimeSpan.FromMilliseconds(200);
-            server.ReplyDelay = TimeSpan.FromSeconds(1);
+            ((IContextChannel)channel).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            server.ReplyDelay = TimeSpan.FromSeconds(2);
             var e = Assert.Throws<COMException>(() => pamet.AS_ApplyUpdates("dsp", "late", -1, out _, ref owner));
             Assert.StartsWith("System.TimeoutException", e.Message);
             Assert.Single(server.Calls, c => c.Operation == "AS_ApplyUpdates" && c.Arguments[1] is "late");

@@ -59,7 +59,7 @@ namespace AppServer
                 try { client = await listener.AcceptTcpClientAsync(); }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { return; }
                 lock (clients) clients.Add(client);
-                _ = Task.Run(() => Serve(client));
+                _ = Task.Factory.StartNew(() => Serve(client), TaskCreationOptions.LongRunning);
             }
         }
 
