@@ -308,7 +308,7 @@ namespace KGnPametBD
         /// Endpoint arguments from the last Set_Appserver, kept so InicializaServer can rebuild the
         /// channel.
         /// </summary>
-        string g_valueA, g_valueB;
+        string g_host, g_port;
 
         public KGnPamet() { }
         /// <summary>
@@ -327,7 +327,7 @@ namespace KGnPametBD
         //Reintentar la conexion si es que el server se cae
         private void InicializaServer() 
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // A login result of 1 is treated as failure and ends the retry with the server's error
             // text. A communication error during this login returns 0, so the caller's retry still
             // goes ahead on the new channel.
@@ -342,14 +342,14 @@ namespace KGnPametBD
         /// <summary>
         /// Replaces any earlier channel, aborting it so its connection is released.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
             // Discovery
-            com = new KactusDiscovery.ServiceWrapper<IKGnPametWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<IKGnPametWCF>(host, port).Channel;
         }
         /// <summary>
         /// Stores the input before the call, so a later reconnect replays it even when this login
