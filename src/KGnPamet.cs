@@ -566,10 +566,10 @@ namespace KGnPametBD
         {
             try
             {
-                object[] pDaIN = (object[])pDataIN;
-                object[] pDatOU;
-                int resultado = com.EjecutarSQL(pDaIN, out pDatOU, out pStError);
-                pDataOUT = pDatOU;
+                object[] loData = (object[])pDataIN;
+                object[] loDataaux;
+                int resultado = com.EjecutarSQL(loData, out loDataaux, out pStError);
+                pDataOUT = loDataaux;
                 return resultado;
             }
             catch (FaultException ex)
@@ -581,19 +581,19 @@ namespace KGnPametBD
                 // Same single reconnect and retry as AS_ApplyUpdates. pStError is set by the
                 // retried call.
                 InicializaServer();
-                object[] pDaIN = (object[])pDataIN;
-                object[] pDatOU;
-                int resultado = com.EjecutarSQL(pDaIN, out pDatOU, out pStError);
-                pDataOUT = pDatOU;
+                object[] loData = (object[])pDataIN;
+                object[] loDataaux;
+                int resultado = com.EjecutarSQL(loData, out loDataaux, out pStError);
+                pDataOUT = loDataaux;
                 return resultado;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object[] pDaIN = (object[])pDataIN;
-                object[] pDatOU;
-                int resultado = com.EjecutarSQL(pDaIN, out pDatOU, out pStError);
-                pDataOUT = pDatOU;
+                object[] loData = (object[])pDataIN;
+                object[] loDataaux;
+                int resultado = com.EjecutarSQL(loData, out loDataaux, out pStError);
+                pDataOUT = loDataaux;
                 return resultado;
             }
             catch (Exception ex)
