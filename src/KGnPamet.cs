@@ -438,9 +438,7 @@ namespace KGnPametBD
         {
             try
             {
-                System.DateTime resultado;
-                resultado = com.BuscarFechaServidor();
-                return resultado;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -516,8 +514,7 @@ namespace KGnPametBD
             try
             {
                 object[] loData = (object[])pDataIN;
-                int resultado = com.GenerarRMT(loData);
-                return resultado;
+                return com.GenerarRMT(loData);
             }
             catch (FaultException ex)
             {
